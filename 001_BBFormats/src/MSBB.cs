@@ -579,7 +579,7 @@ public sealed class Msbb
     }
 
     /// <summary>Serializes the .msbb as a DCX file, with the wrapper it was read with.</summary>
-    public byte[] WriteDcx() => Dcx.Compress(Write(), DcxTemplate);
+    public byte[] WriteDcx() => Dcx.Compress(Write(), DcxTemplate.GetValueOrDefault());
 
     /// <summary>Serializes the .msbb to a DCX file at the given path.</summary>
     public void Write(string path)

@@ -36,7 +36,7 @@ internal readonly struct Reader(byte[] data, string format)
     public byte[] Slice(long o, long count) => At(o, checked((int)count)).ToArray();
 
     /// <summary>Reads a NUL-terminated UTF-16LE string and returns it with the offset just past the terminator.</summary>
-    public (string Value, long End) Utf16(long o)
+    public (string Text, long End) Utf16(long o)
     {
         // Steps in two-byte units from the start, so a terminator is only recognised on a
         // code-unit boundary.
@@ -47,7 +47,7 @@ internal readonly struct Reader(byte[] data, string format)
     }
 
     /// <summary>Reads a NUL-terminated Shift-JIS string and returns it with the offset just past the terminator.</summary>
-    public (string Value, long End) ShiftJis(long o)
+    public (string Text, long End) ShiftJis(long o)
     {
         // Scans to the end of the image for the first zero byte.
         var nul = Array.IndexOf(data, (byte)0, (int)o);

@@ -13,13 +13,14 @@ internal sealed class Writer
 
     public long Position => stream.Length;
 
-    public void U8(byte v) => stream.WriteByte(v);
+    public Writer U8(byte v) { stream.WriteByte(v); return this; }
 
-    public void U16(ushort v)
+    public Writer U16(ushort v)
     {
         Span<byte> b = stackalloc byte[2];
         BinaryPrimitives.WriteUInt16LittleEndian(b, v);
         stream.Write(b);
+        return this;
     }
 
     public void I16(short v)
@@ -29,25 +30,28 @@ internal sealed class Writer
         stream.Write(b);
     }
 
-    public void U32(uint v)
+    public Writer U32(uint v)
     {
         Span<byte> b = stackalloc byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(b, v);
         stream.Write(b);
+        return this;
     }
 
-    public void I32(int v)
+    public Writer I32(int v)
     {
         Span<byte> b = stackalloc byte[4];
         BinaryPrimitives.WriteInt32LittleEndian(b, v);
         stream.Write(b);
+        return this;
     }
 
-    public void U64(ulong v)
+    public Writer U64(ulong v)
     {
         Span<byte> b = stackalloc byte[8];
         BinaryPrimitives.WriteUInt64LittleEndian(b, v);
         stream.Write(b);
+        return this;
     }
 
     public void I64(long v)
@@ -57,7 +61,7 @@ internal sealed class Writer
         stream.Write(b);
     }
 
-    public void Bytes(ReadOnlySpan<byte> b) => stream.Write(b);
+    public Writer Bytes(ReadOnlySpan<byte> b) { stream.Write(b); return this; }
 
     public void Zeros(long count)
     {

@@ -1,8 +1,0 @@
-namespace BBFormats;
-
-/// <summary>Which encoder a DCX was written with.</summary>
-public enum DcxTemplate
-{
-	Common,
-	Alt,
-}

@@ -1,8 +1,0 @@
-namespace BBFormats;
-
-public enum EmevdRest : byte
-{
-	Default = 0,
-	Restart = 1,
-	End = 2,
-}
