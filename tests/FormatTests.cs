@@ -78,7 +78,7 @@ public class FormatTests
         first.Instructions.Add(new EmevdInstruction(3, 1, [9, 9, 9, 9]));
         first.Parameters.Add(new EmevdParameter(2, 0, 4, 4));
         emevd.Events.Add(first);
-        emevd.Events.Add(new EmevdEvent(12040) { ParameterlessOffset = 0 });
+        emevd.Events.Add(new EmevdEvent(12040, EmevdRest.W100) { ParameterlessOffset = 0 });
         emevd.LinkedFileOffsets.Add(0);
         return emevd;
     }
@@ -91,7 +91,7 @@ public class FormatTests
         Assert.Equal(raw, read.Write());
         Assert.Equal((EmevdRest.B40, 3, 1), (read.Events[0].Rest, read.Events[0].Instructions.Count, read.Events[0].Parameters.Count));
         Assert.Equal([9, 9, 9, 9], read.Events[0].Instructions[2].Args);
-        Assert.Equal(0UL, read.Events[1].ParameterlessOffset);
+        Assert.Equal((0UL, EmevdRest.W100), (read.Events[1].ParameterlessOffset, read.Events[1].Rest));
 
         string folder = Sample.Folder(), plain = Path.Combine(folder, "e.emevd"), packed = Path.Combine(folder, "e.emevd.dcx");
         File.WriteAllBytes(plain, raw);

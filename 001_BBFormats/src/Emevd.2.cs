@@ -79,7 +79,7 @@ public sealed class Emevd
                 parameterCount = r.U64(b + 24),
                 parameterFirst = r.U64(b + 32);
             uint rest = r.U8(b + 40);
-            if (rest is not 0 and not 1 and not 2 || !r.AllZero(b + 41, b + 48))
+            if (!Enum.IsDefined((EmevdRest)rest) || !r.AllZero(b + 41, b + 48))
                 throw new InvalidDataException($"EMEVD: event {k} has invalid rest behaviour bytes");
             var e = new EmevdEvent(r.I64(b), (EmevdRest)rest);
             for (ulong j = 0; j < instructionCount; j++)
