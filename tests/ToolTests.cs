@@ -24,8 +24,7 @@ public class ToolTests
     private static string MapFile(string folder, string name)
     {
         string path = Path.Combine(folder, name);
-        var map = Sample.Map();
-        File.WriteAllBytes(path, name.EndsWith(".dcx") ? map.WriteDcx() : map.Write());
+        MapAccess.Save(Sample.Map(), path);
         return path;
     }
 
