@@ -48,23 +48,23 @@ public sealed class Msbb
         // event -> part or region
         new(MsbTable.Events, -2, 'c', 0, 4, 1, MsbTable.Parts),
         new(MsbTable.Events, -2, 'c', 4, 4, 1, MsbTable.Regions),
-        new(MsbTable.Events, 4, 't', 8, 4, 1, MsbTable.Parts),
-        new(MsbTable.Events, 5, 't', 48, 4, 8, MsbTable.Regions),
-        new(MsbTable.Events, 5, 't', 80, 4, 32, MsbTable.Parts),
-        new(MsbTable.Events, 7, 't', 4, 4, 1, MsbTable.Parts),
-        new(MsbTable.Events, 8, 't', 0, 4, 1, MsbTable.Regions),
-        new(MsbTable.Events, 13, 't', 4, 4, 1, MsbTable.Regions),
-        new(MsbTable.Events, 14, 't', 16, 2, 32, MsbTable.Regions),
-        new(MsbTable.Events, 16, 't', 16, 4, 32, MsbTable.Parts),
+        new(MsbTable.Events, MsbEventType.Treasure, 't', 8, 4, 1, MsbTable.Parts),
+        new(MsbTable.Events, MsbEventType.Generator, 't', 48, 4, MsbGeneratorBlock.RegionSlots, MsbTable.Regions),
+        new(MsbTable.Events, MsbEventType.Generator, 't', 80, 4, MsbGeneratorBlock.PartSlots, MsbTable.Parts),
+        new(MsbTable.Events, MsbEventType.ObjectAction, 't', 4, 4, 1, MsbTable.Parts),
+        new(MsbTable.Events, MsbEventType.Resurrection, 't', 0, 4, 1, MsbTable.Regions),
+        new(MsbTable.Events, MsbEventType.Wind, 't', 4, 4, 1, MsbTable.Regions),
+        new(MsbTable.Events, MsbEventType.PatrolRoute, 't', 16, 2, 32, MsbTable.Regions),
+        new(MsbTable.Events, MsbEventType.Platoon, 't', 16, 4, 32, MsbTable.Parts),
         // part -> part or region
-        new(MsbTable.Parts, 1, 't', 8, 4, 1, MsbTable.Parts),
-        new(MsbTable.Parts, 9, 't', 8, 4, 1, MsbTable.Parts),
-        new(MsbTable.Parts, 2, 't', 28, 4, 1, MsbTable.Parts),
-        new(MsbTable.Parts, 10, 't', 28, 4, 1, MsbTable.Parts),
-        new(MsbTable.Parts, 2, 't', 40, 2, 8, MsbTable.Regions),
-        new(MsbTable.Parts, 10, 't', 40, 2, 8, MsbTable.Regions),
+        new(MsbTable.Parts, MsbPartType.Object, 't', 8, 4, 1, MsbTable.Parts),
+        new(MsbTable.Parts, MsbPartType.DummyObject, 't', 8, 4, 1, MsbTable.Parts),
+        new(MsbTable.Parts, MsbPartType.Enemy, 't', 28, 4, 1, MsbTable.Parts),
+        new(MsbTable.Parts, MsbPartType.DummyEnemy, 't', 28, 4, 1, MsbTable.Parts),
+        new(MsbTable.Parts, MsbPartType.Enemy, 't', 40, 2, 8, MsbTable.Regions),
+        new(MsbTable.Parts, MsbPartType.DummyEnemy, 't', 40, 2, 8, MsbTable.Regions),
         // connect collision -> collision part, indexed among the Collision parts
-        new(MsbTable.Parts, 11, 't', 0, 4, 1, MsbTable.Parts, true)
+        new(MsbTable.Parts, MsbPartType.ConnectCollision, 't', 0, 4, 1, MsbTable.Parts, true)
     ];
 
     private IEnumerable<(Ref Ref, byte[] Block, int Byte)> Slots()
@@ -124,7 +124,7 @@ public sealed class Msbb
     {
         // Collision-sublist slots hold an ordinal among the type-5 parts, not a part-table index.
         // With part types [0,5,8,5], slot 1 names the part at index 3.
-        var collisions = parts.Where(p => p.Type == 5).ToList();
+        var collisions = parts.Where(p => p.Type == MsbPartType.Collision).ToList();
         foreach (var (r, owner, block, offset) in OwnedSlots())
         {
             int slot = GetSlot(block, offset, r.Width);
@@ -175,7 +175,7 @@ public sealed class Msbb
     {
         int n = 0;
         for (int i = 0; i < partIndex; i++)
-            if (parts[i].Type == 5)
+            if (parts[i].Type == MsbPartType.Collision)
                 n++;
         return n;
     }
@@ -239,7 +239,7 @@ public sealed class Msbb
         // The ordinal must be counted before the insert. It counts the type-5 parts ahead of the
         // new position, which becomes the new part's own ordinal. With part types [0,5,5,8], a new
         // type 5 goes at index 3 with ordinal 2.
-        int collisionAt = part.Type == 5 ? CollisionOrdinal(at) : -1;
+        int collisionAt = part.Type == MsbPartType.Collision ? CollisionOrdinal(at) : -1;
         parts.Insert(at, part);
         // Plain part references and collision-ordinal references are renumbered separately. An
         // insert shifts part indices at or after 'at', but it shifts collision ordinals only when
@@ -257,7 +257,7 @@ public sealed class Msbb
         var p = parts[index];
         // The ordinal is taken while the part is still in the table. After removal the same count
         // would describe a different part.
-        int collisionAt = p.Type == 5 ? CollisionOrdinal(index) : -1;
+        int collisionAt = p.Type == MsbPartType.Collision ? CollisionOrdinal(index) : -1;
         // Every slot is checked before anything changes, so a part that is still referenced leaves
         // the tables untouched when this throws.
         foreach (var (r, block, o) in Slots())
@@ -332,26 +332,26 @@ public sealed class Msbb
     /// <summary>The kind of a part from its type value: e.g. "ConnectCollision", "Collision", "Navmesh".</summary>
     public static string PartKind(int type) => type switch
     {
-        0 => "MapPiece",
-        1 => "Object",
-        2 => "Enemy",
-        4 => "Player",
-        5 => "Collision",
-        8 => "Navmesh",
-        9 => "DummyObject",
-        10 => "DummyEnemy",
-        11 => "ConnectCollision",
+        MsbPartType.MapPiece => "MapPiece",
+        MsbPartType.Object => "Object",
+        MsbPartType.Enemy => "Enemy",
+        MsbPartType.Player => "Player",
+        MsbPartType.Collision => "Collision",
+        MsbPartType.Navmesh => "Navmesh",
+        MsbPartType.DummyObject => "DummyObject",
+        MsbPartType.DummyEnemy => "DummyEnemy",
+        MsbPartType.ConnectCollision => "ConnectCollision",
         _ => "Other",
     };
 
     /// <summary>The shape of a region from its shape value: Point, Circle, Sphere, Cylinder, Box, or Unknown.</summary>
     public static string ShapeKind(int shape) => shape switch
     {
-        0 => "Point",
-        1 => "Circle",
-        2 => "Sphere",
-        3 => "Cylinder",
-        5 => "Box",
+        MsbRegion.Point => "Point",
+        MsbRegion.Circle => "Circle",
+        MsbRegion.Sphere => "Sphere",
+        MsbRegion.Cylinder => "Cylinder",
+        MsbRegion.Box => "Box",
         _ => "Unknown",
     };
 
@@ -502,23 +502,24 @@ public sealed class Msbb
 
     private static int EventTypeSize(int type) => type switch
     {
-        1 or 2 or 6 => 8,
-        4 or 14 => 80,
-        5 => 256,
-        7 => 24,
-        8 or 9 or 10 or 13 or 15 or 17 => 16,
-        11 => 32,
-        16 => 144,
+        MsbEventType.Sound or MsbEventType.Sfx or MsbEventType.Tutorial => 8,
+        MsbEventType.Treasure or MsbEventType.PatrolRoute => 80,
+        MsbEventType.Generator => 256,
+        MsbEventType.ObjectAction => 24,
+        MsbEventType.Resurrection or MsbEventType.MapOffset or MsbEventType.NavmeshBank
+            or MsbEventType.Wind or MsbEventType.DarknessLock or MsbEventType.SummonPoint => 16,
+        MsbEventType.EnvLight => 32,
+        MsbEventType.Platoon => 144,
         _ => throw new InvalidDataException($"MSBB: unknown event type {type}"),
     };
 
     private static int PartTypeSize(int type) => type switch
     {
-        0 or 8 => 8,
-        1 or 9 => 32,
-        2 or 10 => 64,
-        4 or 11 => 16,
-        5 => 24,
+        MsbPartType.MapPiece or MsbPartType.Navmesh => 8,
+        MsbPartType.Object or MsbPartType.DummyObject => 32,
+        MsbPartType.Enemy or MsbPartType.DummyEnemy => 64,
+        MsbPartType.Player or MsbPartType.ConnectCollision => 16,
+        MsbPartType.Collision => 24,
         _ => throw new InvalidDataException($"MSBB: part type {type} has no known type block"),
     };
 
@@ -613,7 +614,7 @@ public sealed class Msbb
     // every reference must be -1 or point at a row of its table
     private void CheckReferences()
     {
-        int collisions = parts.Count(p => p.Type == 5);
+        int collisions = parts.Count(p => p.Type == MsbPartType.Collision);
         foreach (var (r, block, o) in Slots())
         {
             int t, slot = GetSlot(block, o, r.Width);
@@ -720,7 +721,7 @@ public sealed class Msbb
                 throw new InvalidDataException("MSBB: part " + p.Name + " type block size");
             // A type-0 block follows the entity block directly. All other type blocks are aligned
             // to 8.
-            type = p.Type == 0 ? next : A8(next);
+            type = p.Type == MsbPartType.MapPiece ? next : A8(next);
             next = type + p.TypeBlock.Length;
         }
         if (p.Gparam is not null)

@@ -39,9 +39,8 @@ public sealed class MsbPart(string comment, string name, string sibPath,
         // Header is 0xA0 = 160 bytes, which covers the transform ending at 60 and the three 8-word
         // group arrays at 60, 92 and 124, ending at 156.
         byte[] header = new byte[0xA0];
-        // Type 10 marks a dummy enemy and 2 a live one; MsbEnemyBlock accepts only these two
-        // values.
-        BlockBytes.I32(header, 4, dummy ? 10 : 2);
+        // MsbEnemyBlock accepts only these two types.
+        BlockBytes.I32(header, 4, dummy ? MsbPartType.DummyEnemy : MsbPartType.Enemy);
         BlockBytes.I32(header, 12, modelIndex);
         BlockBytes.Vec3(header, 24, position);
         // Scale starts at one so the new part is not collapsed to zero size; rotation stays at
@@ -96,7 +95,7 @@ public readonly struct MsbEnemyBlock
     {
         // Both the type and the 64-byte length must match; a wrong-sized block would let the
         // offsets below read past its end.
-        if (part.Type != 2 && part.Type != 10 || part.TypeBlock?.Length != 64)
+        if (part.Type != MsbPartType.Enemy && part.Type != MsbPartType.DummyEnemy || part.TypeBlock?.Length != 64)
             throw new InvalidOperationException($"MSBB: part {part.Name} is not an enemy");
         b = part.TypeBlock;
     }
@@ -123,7 +122,7 @@ public readonly struct MsbTreasureBlock
     private readonly byte[] b;
     public MsbTreasureBlock(MsbEvent e)
     {
-        if (e.Type != 4) throw new InvalidOperationException($"MSBB: event {e.Name} is not a treasure");
+        if (e.Type != MsbEventType.Treasure) throw new InvalidOperationException($"MSBB: event {e.Name} is not a treasure");
         b = e.TypeBlock;
     }
     public int TreasurePartIndex { get => BlockBytes.I32(b, 8); set => BlockBytes.I32(b, 8, value); }
@@ -146,7 +145,7 @@ public readonly struct MsbSfxBlock
     private readonly byte[] b;
     public MsbSfxBlock(MsbEvent e)
     {
-        if (e.Type != 2) throw new InvalidOperationException($"MSBB: event {e.Name} is not an SFX event");
+        if (e.Type != MsbEventType.Sfx) throw new InvalidOperationException($"MSBB: event {e.Name} is not an SFX event");
         b = e.TypeBlock;
     }
     public int EffectId { get => BlockBytes.I32(b, 0); set => BlockBytes.I32(b, 0, value); }
@@ -160,7 +159,7 @@ public readonly struct MsbGeneratorBlock
     public const int RegionSlots = 8, PartSlots = 32;
     public MsbGeneratorBlock(MsbEvent e)
     {
-        if (e.Type != 5) throw new InvalidOperationException($"MSBB: event {e.Name} is not a generator");
+        if (e.Type != MsbEventType.Generator) throw new InvalidOperationException($"MSBB: event {e.Name} is not a generator");
         b = e.TypeBlock;
     }
     /// <summary>
@@ -185,7 +184,7 @@ public readonly struct MsbObjectBlock
     public MsbObjectBlock(MsbPart part)
     {
         // Types 1 and 9 are both accepted, but the block must be 32 bytes long.
-        if (part.Type != 1 && part.Type != 9 || part.TypeBlock?.Length != 32)
+        if (part.Type != MsbPartType.Object && part.Type != MsbPartType.DummyObject || part.TypeBlock?.Length != 32)
             throw new InvalidOperationException($"MSBB: part {part.Name} is not an object");
         b = part.TypeBlock;
     }

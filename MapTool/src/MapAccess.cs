@@ -16,8 +16,8 @@ static class MapAccess
     /// <summary>
     /// Types 2 and 10 both count as enemies, matching the labels Kind gives them.
     /// </summary>
-    internal static bool IsEnemy(MsbPart part) => part.Type is 2 or 10;
-    internal static string Kind(MsbPart part) => part.Type switch { 2 => "enemy", 10 => "dummy_enemy", _ => Msbb.PartKind(part.Type) };
+    internal static bool IsEnemy(MsbPart part) => part.Type is MsbPartType.Enemy or MsbPartType.DummyEnemy;
+    internal static string Kind(MsbPart part) => part.Type switch { MsbPartType.Enemy => "enemy", MsbPartType.DummyEnemy => "dummy_enemy", _ => Msbb.PartKind(part.Type) };
     internal static float[] Values(Vector3 value) => [value.X, value.Y, value.Z];
     internal static string Label(System.Collections.Generic.IReadOnlyList<string> labels, int index) => index < 0 ? null : labels[index];
 
