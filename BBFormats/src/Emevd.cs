@@ -57,14 +57,14 @@ public sealed class Emevd
 
         // The eight (count, offset) header pairs are read in file order: events, instructions, two
         // layer tables, parameters, linked files, arguments, strings.
-        var events = A(0);
-        var instructions = A(1);
-        var layerEvents = A(2); // must be empty: never used, nothing to carry
-        var layerInstructions = A(3);
-        var parameters = A(4);
-        var linkedFiles = A(5);
-        var arguments = A(6);
-        var strings = A(7);
+        var events = Section(0);
+        var instructions = Section(1);
+        var layerEvents = Section(2); // must be empty: never used, nothing to carry
+        var layerInstructions = Section(3);
+        var parameters = Section(4);
+        var linkedFiles = Section(5);
+        var arguments = Section(6);
+        var strings = Section(7);
         if (layerEvents.Count != 0 || layerInstructions.Count != 0)
             throw new InvalidDataException("EMEVD: layer tables are not empty (never in Bloodborne)");
 
@@ -115,7 +115,7 @@ public sealed class Emevd
         return emevd;
 
         // (count, offset) pairs after the 16-byte header
-        (ulong Count, ulong Offset) A(int k) => (r.U64(0x10 + 0x10 * k), r.U64(0x18 + 0x10 * k));
+        (ulong Count, ulong Offset) Section(int k) => (r.U64(0x10 + 0x10 * k), r.U64(0x18 + 0x10 * k));
     }
 
     // ---- write ----
@@ -126,7 +126,7 @@ public sealed class Emevd
         // header; only the argument block is padded to 16 bytes.
         var events = new Writer();
         var instructions = new Writer();
-        var layers = new Writer();
+        var arguments = new Writer();
         var parameters = new Writer();
         ulong instructionCount = 0, parameterCount = 0;
         foreach (var e in Events)
@@ -155,11 +155,11 @@ public sealed class Emevd
                 instructions.I32(x.Id);
                 instructions.U64((ulong)x.Args.Length);
                 // Empty argument blocks get 0xFFFFFFFF as their offset; non-empty ones point into
-                // the argument block built in layers.
-                instructions.U64(packed ? (ulong)layers.Position : 0xFFFF_FFFF);
+                // the argument block.
+                instructions.U64(packed ? (ulong)arguments.Position : 0xFFFF_FFFF);
                 instructions.I32(-1);
                 instructions.U32(0);
-                layers.Bytes(x.Args);
+                arguments.Bytes(x.Args);
             }
 
             foreach (var p in e.Parameters)
@@ -180,14 +180,13 @@ public sealed class Emevd
         }
         // Padding is added after all arguments are collected, so the parameter table starts on a
         // 16-byte boundary relative to the argument block.
-        layers.PadTo(16);
+        arguments.PadTo(16);
 
         // Offsets are cumulative: header 0x90, then events, instructions, arguments, parameters,
         // linked offsets, strings.
         long eventOffset = 0x90, instructionOffset = eventOffset + events.Position;
-        // layerSize here is the end of the argument block, which is where parameters begin.
-        long layerOffset = instructionOffset + instructions.Position, layerSize = layerOffset + layers.Position;
-        long parameterOffset = layerSize, linkedOffset = parameterOffset + parameters.Position;
+        long argumentOffset = instructionOffset + instructions.Position, argumentEnd = argumentOffset + arguments.Position;
+        long parameterOffset = argumentEnd, linkedOffset = parameterOffset + parameters.Position;
         long stringsOffset = linkedOffset + 8L * LinkedFileOffsets.Count, fileSize = stringsOffset + Strings.Length;
 
         var w = new Writer();
@@ -199,16 +198,16 @@ public sealed class Emevd
         Pair((ulong)Events.Count, 0x90);
         Pair(instructionCount, instructionOffset);
         // Both empty layer tables point at the argument block's offset with a zero count.
-        Pair(0, layerOffset); // second layer-event table, empty
-        Pair(0, layerOffset); // second layer-instruction table, empty
+        Pair(0, argumentOffset); // second layer-event table, empty
+        Pair(0, argumentOffset); // second layer-instruction table, empty
         Pair(parameterCount, parameterOffset);
         Pair((ulong)LinkedFileOffsets.Count, linkedOffset);
         // The argument pair stores the padded byte length, not an item count.
-        Pair((ulong)layers.Position, layerOffset);
+        Pair((ulong)arguments.Position, argumentOffset);
         Pair((ulong)Strings.Length, stringsOffset);
         w.Bytes(events.ToArray());
         w.Bytes(instructions.ToArray());
-        w.Bytes(layers.ToArray());
+        w.Bytes(arguments.ToArray());
         w.Bytes(parameters.ToArray());
         foreach (var v in LinkedFileOffsets) w.U64(v);
         w.Bytes(Strings);

@@ -524,9 +524,9 @@ public sealed class Msbb
     };
 
     // rounds up to a multiple of 8 or of 4
-    private static long A8(long x) => (x + 7) / 8 * 8;
+    private static long Align8(long x) => (x + 7) / 8 * 8;
 
-    private static long A4(long x) => (x + 3) / 4 * 4;
+    private static long Align4(long x) => (x + 3) / 4 * 4;
 
     /// <summary>Serializes the .msbb.</summary>
     public byte[] Write()
@@ -558,7 +558,7 @@ public sealed class Msbb
             // table at 16 with 2 rows: 16+16+16+8 = 56.
             long offsets = w.Position + 16 + 8L * rows.Count + 8;
             var name = Encoding.Unicode.GetBytes(TableNames[t] + "\0");
-            long next = A8(offsets + name.Length);
+            long next = Align8(offsets + name.Length);
             w.U32(3);
             // The count includes the next-table offset, matching the "offsets - 1" rule in Read.
             w.U32(checked((uint)rows.Count + 1));
@@ -654,7 +654,7 @@ public sealed class Msbb
             return e.Opaque;
         // The common block begins at the name's end aligned to 8, and the type block follows 16
         // bytes later. The name "ab" ends at 46, so common is at 48 and the type block at 64.
-        long name = A8(40 + 2 * (e.Name.Length + 1));
+        long name = Align8(40 + 2 * (e.Name.Length + 1));
         var w = new Writer();
         w.U64(40);
         w.U32(e.EventId);
@@ -679,11 +679,11 @@ public sealed class Msbb
         // BlockB follows 4 bytes later. Shape data starts at the next multiple of 8. When there is
         // no shape data, the shape offset is 0 and the trailing 4 bytes sit where the shape data
         // would have begun.
-        long name = A4(80 + 2 * (g.Name.Length + 1));
+        long name = Align4(80 + 2 * (g.Name.Length + 1));
         long block = name + 4;
-        long shape2 = A8(block + 4);
-        long shape = g.ShapeData.Length == 0 ? 0 : shape2;
-        long trailing = shape == 0 ? shape2 : shape + g.ShapeData.Length;
+        long shapeStart = Align8(block + 4);
+        long shape = g.ShapeData.Length == 0 ? 0 : shapeStart;
+        long trailing = shape == 0 ? shapeStart : shape + g.ShapeData.Length;
         if (g.ShapeData.Length != MsbRegion.ShapeSize(g.Shape))
             throw new InvalidDataException("MSBB: region " + g.Name + " shape data does not match its shape");
         var w = new Writer();
@@ -699,7 +699,7 @@ public sealed class Msbb
         w.Zeros(name - w.Position);
         w.Bytes(g.BlockA);
         w.Bytes(g.BlockB);
-        w.Zeros(shape2 - w.Position);
+        w.Zeros(shapeStart - w.Position);
         w.Bytes(g.ShapeData);
         w.Bytes(g.Trailing);
         w.PadTo(8);
@@ -714,24 +714,24 @@ public sealed class Msbb
         long end = sib + 2 * (p.SibPath.Length + 1);
         // The header is 208 bytes (two offsets, 160 header bytes, four offsets). The entity block
         // starts at the strings' end aligned to 8, but never before 268.
-        long entity = Math.Max(268, A8(end)), next = entity + 16, type = 0, gparam = 0, extra = 0;
+        long entity = Math.Max(268, Align8(end)), next = entity + 16, type = 0, gparam = 0, extra = 0;
         if (p.TypeBlock is not null)
         {
             if (p.TypeBlock.Length != PartTypeSize(p.Type))
                 throw new InvalidDataException("MSBB: part " + p.Name + " type block size");
             // A type-0 block follows the entity block directly. All other type blocks are aligned
             // to 8.
-            type = p.Type == MsbPartType.MapPiece ? next : A8(next);
+            type = p.Type == MsbPartType.MapPiece ? next : Align8(next);
             next = type + p.TypeBlock.Length;
         }
         if (p.Gparam is not null)
         {
-            gparam = A8(next);
+            gparam = Align8(next);
             next = gparam + 32;
         }
         if (p.Extra is not null)
         {
-            extra = A8(next);
+            extra = Align8(next);
             next = extra + 80;
         }
         var header = (byte[])p.Header.Clone();
