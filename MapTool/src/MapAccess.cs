@@ -19,13 +19,13 @@ static class MapAccess
     internal static bool IsEnemy(MsbPart part) => part.Type is MsbPartType.Enemy or MsbPartType.DummyEnemy;
     internal static string Kind(MsbPart part) => part.Type switch { MsbPartType.Enemy => "enemy", MsbPartType.DummyEnemy => "dummy_enemy", _ => Msbb.PartKind(part.Type) };
     internal static float[] Values(Vector3 value) => [value.X, value.Y, value.Z];
-    internal static string Label(System.Collections.Generic.IReadOnlyList<string> labels, int index) => index < 0 ? null : labels[index];
+    internal static string Label(IReadOnlyList<string> labels, int index) => index < 0 ? null : labels[index];
 
     /// <summary>
     /// Returns the first exact, case-sensitive match, or -1 for a null label or no match; later
     /// duplicates are never found.
     /// </summary>
-    internal static int IndexOf(System.Collections.Generic.IReadOnlyList<string> labels, string label)
+    internal static int IndexOf(IReadOnlyList<string> labels, string label)
     {
         if (label is null)
         {
@@ -52,16 +52,14 @@ static class MapAccess
     /// Events with opaque payloads are skipped even when their type matches, so callers only see
     /// decoded events.
     /// </summary>
-    internal static System.Collections.Generic.IEnumerable<MsbEvent> Events(Msbb map, int type) => System.Linq.Enumerable.Where(map.Events, e => e.Opaque is null && e.Type == type);
-    internal static System.Collections.Generic.IEnumerable<int> AllEntityIds(Msbb map) =>
-        System.Linq.Enumerable.Concat(
-            System.Linq.Enumerable.Concat(System.Linq.Enumerable.Select(map.Parts, p => p.EntityId), System.Linq.Enumerable.Select(map.Regions, r => r.EntityId)),
-            System.Linq.Enumerable.Select(map.Events, e => e.EntityId));
+    internal static IEnumerable<MsbEvent> Events(Msbb map, int type) => map.Events.Where(e => e.Opaque is null && e.Type == type);
+    internal static IEnumerable<int> AllEntityIds(Msbb map) =>
+        map.Parts.Select(p => p.EntityId).Concat(map.Regions.Select(r => r.EntityId)).Concat(map.Events.Select(e => e.EntityId));
     /// <summary>
     /// Negative entity ids are dropped; parts, regions and events are all included, so one id can
     /// appear more than once.
     /// </summary>
-    internal static System.Collections.Generic.IEnumerable<int> EntityIds(Msbb map) => System.Linq.Enumerable.Where(AllEntityIds(map), id => id >= 0);
+    internal static IEnumerable<int> EntityIds(Msbb map) => AllEntityIds(map).Where(id => id >= 0);
 
     internal static Archetype Archetype(Msbb map, MsbPart part)
     {
@@ -91,5 +89,5 @@ static class MapAccess
     /// A path ending in ".msb" is written plain; every other extension, including none, gets
     /// compressed output.
     /// </summary>
-    internal static void Save(Msbb map, string path) => System.IO.File.WriteAllBytes(path, path.EndsWith(".msb", StringComparison.OrdinalIgnoreCase) ? map.Write() : map.WriteDcx());
+    internal static void Save(Msbb map, string path) => File.WriteAllBytes(path, path.EndsWith(".msb", StringComparison.OrdinalIgnoreCase) ? map.Write() : map.WriteDcx());
 }
