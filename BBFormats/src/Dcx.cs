@@ -97,8 +97,7 @@ public static class Dcx
         // first byte, so this assumes the first byte is 0x78.
         payload[1] = 0xDA;
 
-        // 76 is 0x4C, the fixed header size checked by Decompress.
-        var file = new byte[76 + payload.Length];
+        var file = new byte[0x4C + payload.Length];
         Prefix.CopyTo(file, 0);
         (template == DcxTemplate.Common ? CommonMid : AltMid).CopyTo(file, 0x10);
         Dcs.CopyTo(file, 0x18);

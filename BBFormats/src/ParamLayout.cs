@@ -77,7 +77,7 @@ public sealed class ParamLayout
 		{
 			ulong value = 0;
 			for (int i = c.Size - 1; i >= 0; i--) value = value << 8 | span[i];
-			return (uint)((ulong)(value >> bits) & ((1UL << c.Bits!.Value) - 1));
+			return (uint)((value >> bits) & ((1UL << c.Bits!.Value) - 1));
 		}
 		return c.StorageType switch
 		{
