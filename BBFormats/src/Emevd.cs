@@ -4,8 +4,7 @@ using System.IO;
 namespace BBFormats;
 
 /// <summary>
-/// Whole-file codec for the game’s <c>Event.emevd.dcx</c>,
-/// derived from <c>docs/formats/emevd.md</c>. The reader rejects
+/// Whole-file codec for the game’s <c>Event.emevd.dcx</c>. The reader rejects
 /// non-empty layer tables, instruction layers and nonzero reserved
 /// bytes. Instruction argument bytes are not interpreted.
 /// </summary>

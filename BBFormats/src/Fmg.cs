@@ -3,8 +3,7 @@ using System.IO;
 namespace BBFormats;
 
 /// <summary>
-/// Whole-file codec for version-2 FMG text,
-/// derived from 'docs/formats/fmgbnd.md'. An entry may be null,
+/// Whole-file codec for version-2 FMG text. An entry may be null,
 /// which is different from empty text — the string-offset
 /// table holds 0 for it.
 /// </summary>

@@ -3,7 +3,7 @@ using System.IO;
 namespace BBFormats;
 
 /// <summary>
-/// A goal entry of a LUAINFO table, derived from docs/formats/luagnl.md.
+/// A goal entry of a LUAINFO table.
 /// </summary>
 public sealed record LuaGoal(int Id, string Name, bool BattleInterrupt, bool LogicInterrupt, string? LogicInterruptName = null);
 
