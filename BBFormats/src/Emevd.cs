@@ -155,7 +155,7 @@ public sealed class Emevd
                 instructions.U64((ulong)x.Args.Length);
                 // Empty argument blocks get 0xFFFFFFFF as their offset; non-empty ones point into
                 // the argument block.
-                instructions.U64(packed ? (ulong)arguments.Position : 0xFFFF_FFFF);
+                instructions.U64(packed ? (ulong)arguments.Position : None32);
                 instructions.I32(-1);
                 instructions.U32(0);
                 arguments.Bytes(x.Args);
